@@ -17,37 +17,6 @@ using static InsMan.Cmn.Install;
 
 namespace InsMan.InsPage
 {
-    /// <summary>
-    /// 遷移先ページの動作
-    /// </summary>
-    public delegate void NextPageDelegate();
-
-    /// <summary>
-    /// 終了時の動作
-    /// </summary>
-    public delegate void ClosePageDelegate();
-
-    /// <summary>
-    /// 非表示にした時の動作
-    /// </summary>
-    public delegate void HiddenPageDelegate();
-    
-    /// <summary>
-    /// シャットダウン
-    /// </summary>
-    public delegate void ShutdownDelegate();
-
-    /// <summary>
-    /// ページ戻りButtonクリック
-    /// </summary>
-    public delegate void HomeDelegate();
-
-    /// <summary>
-    /// ページ変更時の画面更新処理
-    /// </summary>
-    /// <param name="pageNo"></param>
-    public delegate void PageChangeDelegate(int pageNo);
-
     public class InstallPage : Page
     {
         //押下時のイベント
