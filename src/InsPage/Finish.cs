@@ -65,12 +65,7 @@ namespace InsMan.InsPage
             else
             {
                 msg.AppendLine("インストールが完了しました。");
-                var installedList = InstalledProductList ?? new List<InstallProduct>();
-                foreach (var product in installedList) msg.AppendLine(string.Format("{0} {1}", Config.ProductName(product.DataIdShape), product.text));
-                foreach (var shape in SelectInstallProductShapeList ?? new List<ProductShape>())
-                {
-                    if (!installedList.Exists(p => p.ProductIdShape == shape)) msg.AppendLine(string.Format("{0}はインストールされていません", Config.ProductName(shape)));
-                }
+                foreach (var product in InstalledProductList ?? new List<InstallProduct>()) msg.AppendLine(string.Format("{0} {1}", Config.ProductName(product.DataIdShape), product.text));
             }
             if (!string.IsNullOrEmpty(DebugMsg)) msg.AppendLine(DebugMsg);
             return msg.ToString();
