@@ -182,7 +182,8 @@ namespace InsMan.Tests
         {
             var product = Product(ProductShape.As, 1, "As/a.zip");
             product.installTargetDir = NewDir();
-            var installProductList = new List<InstallProduct> { product };
+            // A product with no data list is skipped, as the install loops skip it.
+            var installProductList = new List<InstallProduct> { product, new InstallProduct { ProductIdShape = ProductShape.ZuKei } };
             Assert.Equal(0, (await Install.CheckInstallFreeSpaceTaskAsync(installProductList, null)).Length);
 
             product.dataList[0].size = long.MaxValue / 2;

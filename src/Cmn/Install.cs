@@ -237,7 +237,7 @@ namespace InsMan.Cmn
                     AddNeedSize(product.installTargetDir, new DirectoryInfo(fromDir).EnumerateFiles("*", SearchOption.AllDirectories).Sum(f => f.Length));
                 }
 
-                foreach (var product in installProductList)
+                foreach (var product in installProductList.Where(p => p.dataList != null))
                 {
                     AddNeedSize(product.installTargetDir, product.dataList.Sum(data => data.size));
                 }

@@ -587,7 +587,7 @@ namespace InsMan.InsPage
             PercentageText.Text = "0%";
             // Unlike DownloadDataTaskAsync, this path only extracts, so each data path gets a
             // single step slot.
-            InstallDataCountMax = installProductList.Select(pro => pro.dataList.Select(data => data.dataPath.Count()).Sum()).Sum();
+            InstallDataCountMax = installProductList.Where(pro => pro.dataList != null).Select(pro => pro.dataList.Select(data => data.dataPath.Count()).Sum()).Sum();
 
             Cmn.Install.Step = 0;
             // These handlers are added on every run and never removed in this file. If a second
@@ -862,9 +862,8 @@ namespace InsMan.InsPage
             PercentageText.Text = "0%";
             // Each data path is counted twice, which gives one slot to the transfer (download or
             // copy) and one to the extraction. Example: two products with 3 and 2 paths give 10
-            // steps. A product whose dataList is null throws here, even though the install loops
-            // skip such products.
-            InstallDataCountMax = installProductList.Select(pro => pro.dataList.Select(data => data.dataPath.Count()).Sum()).Sum() * 2;
+            // steps. A product whose dataList is null is not counted, as the install loops skip it.
+            InstallDataCountMax = installProductList.Where(pro => pro.dataList != null).Select(pro => pro.dataList.Select(data => data.dataPath.Count()).Sum()).Sum() * 2;
             string[] overwriteTargetPMagicDirList;
             string outputDirPath;
             if (installMode == InstallMode.New)
