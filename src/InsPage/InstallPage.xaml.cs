@@ -838,10 +838,8 @@ namespace InsMan.InsPage
             EnableInputCtrl(false);
             Cmn.WinCtrl.DeterWindowsSleepON();
 
-            var isDebug = Config.DebugMode;
-
             // 容量チェック
-            if (!isDebug && installMode == InstallMode.New)
+            if (!Config.DebugMode && installMode == InstallMode.New)
             {
                 var errorMsgs = await Cmn.Install.CheckInstallFreeSpaceTaskAsync(installProductList, overwritePaths);
                 // The error text is written even when it is empty, which clears any message left
@@ -1110,7 +1108,7 @@ namespace InsMan.InsPage
             // Caps now at max so the step percentage never goes above 100.
             if (max <= now) now = max;
             // If max is 0 or less, the step is shown as 0% instead of dividing by zero.
-            var tempPercentage = (max <= 0) ? 0 : (int)((double)now / (double)max * 100);
+            var tempPercentage = (max <= 0) ? 0 : (int)((double)now / max * 100);
             var stepPercentage = tempPercentage;
 
             ConvTotalPercentage(ref tempPercentage, Install.Step, InstallDataCountMax);
@@ -1153,7 +1151,7 @@ namespace InsMan.InsPage
         protected void ExtractProgressChanged(object sender, Ionic.Zip.ExtractProgressEventArgs e, int nowCount, int maxCount, InstallProduct info)
         {
             // Same guard as the copy handler: a zero or negative entry count shows 0%.
-            var tempPercentage = (maxCount <= 0) ? 0 : (int)((double)nowCount / (double)maxCount * 100);
+            var tempPercentage = (maxCount <= 0) ? 0 : (int)((double)nowCount / maxCount * 100);
             var stepPercentage = tempPercentage;
 
             ConvTotalPercentage(ref tempPercentage, Install.Step, InstallDataCountMax);
