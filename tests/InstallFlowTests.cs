@@ -14,9 +14,9 @@ using static InsMan.Tests.TestData;
 namespace InsMan.Tests
 {
     /// <summary>
-    /// One test a job, through InsMan.Cmn as InstallPage calls it.
+    /// The install flows that InstallPage runs, through InsMan.Cmn as it calls them.
     /// </summary>
-    public class JobTests
+    public class InstallFlowTests
     {
         [Fact]
         public async Task EasyInstallListHoldsOnlyTheLicensedProducts()

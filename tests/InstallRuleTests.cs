@@ -9,9 +9,9 @@ using static InsMan.Tests.TestData;
 namespace InsMan.Tests
 {
     /// <summary>
-    /// The rules that the jobs rest on.
+    /// The rules that the install flows rest on.
     /// </summary>
-    public class RuleTests
+    public class InstallRuleTests
     {
         [Fact]
         public void InstallerDataAndMaintenanceLimitGoIntoTheAppFolder()
